@@ -110,7 +110,7 @@ public sealed partial class StoreSession
         var local = BrowserStatePolicy.ReadLocalRevision(_profile);
         var decision = BrowserStatePolicy.DecideRestore(envelope, state, session, local);
         ClientLog.Info("Browser state", $"revision {envelope.Revision}: {decision}");
-        if (decision is BrowserStatePolicy.RestoreDecision.ServerEmpty or BrowserStatePolicy.RestoreDecision.ServerExpired)
+        if (decision is BrowserStatePolicy.RestoreDecision.NothingSaved or BrowserStatePolicy.RestoreDecision.SignedOut)
         {
             StatusChanged?.Invoke("云端尚无登录状态，登录后将自动同步给团队");
             return;
@@ -289,7 +289,7 @@ public sealed partial class StoreSession
     private async Task AcknowledgePolicyAsync(CancellationToken token)
     {
         var snapshot = _launch.PolicySnapshot ?? throw new InvalidOperationException("policy_snapshot_required");
-        // The acknowledgement is sent with force set to true. The local flag and the reporter
+        // The acknowledgement is sent as applied. The local flag and the reporter
         // change only after the server accepts it.
         await _api.AckPolicyAsync(SessionId, snapshot, true, token);
         _launch.PolicyAcknowledged = true;
@@ -316,8 +316,8 @@ public sealed partial class StoreSession
         try { document = PolicyRuntime.Validate(latest, _launch); }
         catch (Exception exc)
         {
-            // Reports the rejected snapshot with force false; failures of that report are ignored.
-            try { await _api.AckPolicyAsync(SessionId, latest, force: false, token); } catch { }
+            // Reports the rejected snapshot as not applied; failures of that report are ignored.
+            try { await _api.AckPolicyAsync(SessionId, latest, applied: false, token); } catch { }
             // Mandatory rollout refuses unreadable policy.
             if (latest.Mandatory || heartbeat.Mandatory) CloseAsync("policy_invalid");
             ExceptionDispatchInfo.Capture(exc).Throw();
@@ -334,13 +334,13 @@ public sealed partial class StoreSession
                 // Begin and Finish bracket the install and reconfiguration inside the extension.
                 await extension.BeginPolicyUpdateAsync(token);
                 PolicyRuntime.Install(_launch, latest, document);
-                await ExtensionSession.ConfigureAsync(_browser!.Cdp, _launch, _proxy!.LocalPort, token, abortBridge: true);
+                await ExtensionSession.ConfigureAsync(_browser!.Cdp, _launch, _proxy!.LocalPort, token, update: true);
                 if (_allowLogin) await ExtensionSession.ConfigureLoginAsync(_browser!.Cdp, _launch, token);
                 await extension.FinishPolicyUpdateAsync(token);
             }
             catch (Exception exc)
             {
-                try { await _api.AckPolicyAsync(SessionId, latest, force: false, token); } catch { }
+                try { await _api.AckPolicyAsync(SessionId, latest, applied: false, token); } catch { }
                 if (latest.Mandatory || heartbeat.Mandatory)
                 {
                     // A mandatory snapshot that fails to apply ends the session and rethrows.
@@ -352,7 +352,7 @@ public sealed partial class StoreSession
                 {
                     await extension.BeginPolicyUpdateAsync(token);
                     PolicyRuntime.Install(_launch, previous, PolicyRuntime.Validate(previous, _launch));
-                    await ExtensionSession.ConfigureAsync(_browser!.Cdp, _launch, _proxy!.LocalPort, token, abortBridge: true);
+                    await ExtensionSession.ConfigureAsync(_browser!.Cdp, _launch, _proxy!.LocalPort, token, update: true);
                     if (_allowLogin) await ExtensionSession.ConfigureLoginAsync(_browser!.Cdp, _launch, token);
                     await extension.FinishPolicyUpdateAsync(token);
                 }

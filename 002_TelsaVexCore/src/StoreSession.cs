@@ -149,7 +149,7 @@ public sealed partial class StoreSession : IAsyncDisposable
                 ProfilePreparer.Prepare(_profile, _launch, "apnonoboopomlacemjmmjekemidenppm", extension);
                 var executable = await BrowserRuntime.ChromiumExecutableAsync(cancel.Token);
                 _browser = await BrowserRuntime.StartVerifiedAsync(executable, _profile, extension, $"socks5://127.0.0.1:{_proxy.LocalPort}",
-                    ProfilePreparer.PrimaryLanguage(_launch), _launch.Store.Timezone, unattended: false, cancel.Token);
+                    ProfilePreparer.PrimaryLanguage(_launch), _launch.Store.Timezone, darkMode: false, cancel.Token);
                 _agent = new AgentOperations(_browser.Cdp, AgentLaunch.Options(_launch),
                     message =>
                     {
@@ -220,6 +220,8 @@ public sealed partial class StoreSession : IAsyncDisposable
         {
         }
     }
+
+    private Task HeartbeatLoopAsync() => throw new NotImplementedException();
 
     private string SessionStatus()
     {

@@ -20,14 +20,6 @@ public interface IWorkspaceApi : IDisposable
     Task<BrowserStateSaveResult> SaveBrowserStateAsync(string sessionId, uint baseRevision, EzBrowser.Core.BrowserStateSnapshot state, CancellationToken token = default);
 }
 
-public enum InstallerDownloadPhase
-{
-    Connecting = 0,
-    Downloading = 1,
-    Retrying = 2,
-    Verifying = 3
-}
-
 public sealed class WorkspaceApi : IWorkspaceApi
 {
     /// <summary>
@@ -103,6 +95,9 @@ public sealed class WorkspaceApi : IWorkspaceApi
 
     public Task<ClientUpdateInfo> UpdateAsync(string platform, CancellationToken token = default) =>
         SendAsync<ClientUpdateInfo>(HttpMethod.Get, "update?platform=" + Uri.EscapeDataString(platform), null, token);
+
+    public Task<string> DownloadInstallerAsync(ClientUpdateInfo update, string platform,
+        IProgress<InstallerDownloadProgress>? progress, CancellationToken token) => throw new NotImplementedException();
 
     private async Task AuthenticateAsync(bool force, CancellationToken token)
     {

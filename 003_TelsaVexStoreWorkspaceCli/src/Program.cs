@@ -46,7 +46,7 @@ internal static class Program
             else if (command == "launch")
             {
                 if (args.Length != 2 || !uint.TryParse(args[1], out var id)) throw new ArgumentException("用法：launch <account-id>");
-                var session = await workspace.LaunchAsync(id, persistent: true, cancel: stop.Token);
+                var session = await workspace.LaunchAsync(id, allowLogin: true, token: stop.Token);
                 Console.WriteLine(JsonSerializer.Serialize(await session.StateAsync(stop.Token)));
                 try { await session.Completion.WaitAsync(stop.Token); }
                 catch (OperationCanceledException) { /* 运维者请求关闭会话。 */ }
