@@ -221,7 +221,33 @@ public sealed partial class StoreSession : IAsyncDisposable
         }
     }
 
-    private Task HeartbeatLoopAsync() => throw new NotImplementedException();
+    private static readonly TimeSpan HeartbeatInterval = TimeSpan.FromSeconds(10);
+
+    /// <summary>
+    /// Heartbeats until the session closes. Each answer renews _lastLease, which LeaseWatchAsync
+    /// checks, and once the browser is ready a new desired snapshot is applied through
+    /// RefreshPolicyAsync. A failed heartbeat is logged; the next tick tries again.
+    /// </summary>
+    private async Task HeartbeatLoopAsync()
+    {
+        _ = LeaseWatchAsync();
+        using var timer = new PeriodicTimer(HeartbeatInterval);
+        try
+        {
+            do
+            {
+                try
+                {
+                    var heartbeat = await _api.HeartbeatAsync(SessionId, _lifetime.Token);
+                    Interlocked.Exchange(ref _lastLease, Stopwatch.GetTimestamp());
+                    if (IsReady && !IsClosing) await RefreshPolicyAsync(heartbeat, _lifetime.Token);
+                }
+                catch (Exception exc) when (!_lifetime.IsCancellationRequested) { ClientLog.Error("Heartbeat failed", exc); }
+            }
+            while (await timer.WaitForNextTickAsync(_lifetime.Token));
+        }
+        catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) { }
+    }
 
     private string SessionStatus()
     {
