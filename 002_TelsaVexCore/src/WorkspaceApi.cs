@@ -96,8 +96,100 @@ public sealed class WorkspaceApi : IWorkspaceApi
     public Task<ClientUpdateInfo> UpdateAsync(string platform, CancellationToken token = default) =>
         SendAsync<ClientUpdateInfo>(HttpMethod.Get, "update?platform=" + Uri.EscapeDataString(platform), null, token);
 
-    public Task<string> DownloadInstallerAsync(ClientUpdateInfo update, string platform,
-        IProgress<InstallerDownloadProgress>? progress, CancellationToken token) => throw new NotImplementedException();
+    /// <summary>
+    /// Downloads the installer into DownloadFolder and returns its path. A failed attempt is retried
+    /// up to DownloadRetries times in a row, resuming with a Range request from what was received;
+    /// an attempt that received bytes starts the count again, up to MaxDownloadAttempts in all. A size
+    /// or SHA-256 that differs from the update's deletes the file and throws
+    /// InstallerVerificationException.
+    /// </summary>
+    public async Task<string> DownloadInstallerAsync(ClientUpdateInfo update, string platform,
+        IProgress<InstallerDownloadProgress>? progress, CancellationToken token)
+    {
+        var source = new Uri(_http.BaseAddress ?? new Uri("https://telsavex.example/"), update.Url);
+        var name = Path.GetFileName(source.LocalPath);
+        var path = Path.Combine(Directory.CreateDirectory(DownloadFolder).FullName,
+            string.IsNullOrWhiteSpace(name) ? $"TelsaVex-{update.LatestVersion}-{platform}" : name);
+        var partial = path + ".part";
+        File.Delete(partial);
+        long received = 0, total = update.Size;
+        var failures = 0;
+        var meter = new TransferRateMeter(TimeSpan.FromSeconds(5));
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        progress?.Report(new(InstallerDownloadPhase.Connecting, update.LatestVersion, 0, total));
+        for (var attempt = 1; ; attempt++)
+        {
+            var before = received;
+            string reason;
+            try
+            {
+                (received, total) = await DownloadPartAsync(source, partial, received, total, update.LatestVersion, progress, meter, clock, token);
+                if (total <= 0 || received >= total) break;
+                reason = "连接中断。";
+            }
+            catch (OperationCanceledException) when (!token.IsCancellationRequested) { reason = "连接超时或下载停滞。"; }
+            catch (Exception exc) when (exc is HttpRequestException or IOException)
+            {
+                reason = exc is HttpRequestException { StatusCode: not null } ? exc.Message + "。" : "连接中断。";
+            }
+            // What reached the file is kept; the next attempt resumes from there.
+            received = File.Exists(partial) ? new FileInfo(partial).Length : 0;
+            failures = received > before ? 1 : failures + 1;
+            if (failures > DownloadRetries || attempt >= MaxDownloadAttempts)
+            {
+                File.Delete(partial);
+                throw new InvalidOperationException("下载安装包失败：" + reason);
+            }
+            meter.Reset();
+            progress?.Report(new(InstallerDownloadPhase.Retrying, update.LatestVersion, received, total, null, failures, DownloadRetries, reason));
+            await Task.Delay(DownloadRetryDelay, token);
+        }
+        progress?.Report(new(InstallerDownloadPhase.Verifying, update.LatestVersion, received, total));
+        string digest;
+        await using (var input = File.OpenRead(partial))
+            digest = Convert.ToHexString(await System.Security.Cryptography.SHA256.HashDataAsync(input, token));
+        if ((update.Size > 0 && received != update.Size) || !digest.Equals(update.Sha256, StringComparison.OrdinalIgnoreCase))
+        {
+            File.Delete(partial);
+            throw new InstallerVerificationException("安装包校验失败，已删除下载文件。请稍后重新检查更新。");
+        }
+        File.Move(partial, path, true);
+        return path;
+    }
+
+    /// <summary>One request from offset on; returns the bytes held and the total once known.</summary>
+    private async Task<(long Received, long Total)> DownloadPartAsync(Uri source, string partial, long offset, long total,
+        string version, IProgress<InstallerDownloadProgress>? progress, TransferRateMeter meter,
+        System.Diagnostics.Stopwatch clock, CancellationToken token)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Get, source);
+        if (offset > 0) request.Headers.Range = new(offset, null);
+        using var headers = CancellationTokenSource.CreateLinkedTokenSource(token);
+        headers.CancelAfter(DownloadHeaderTimeout);
+        using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, headers.Token);
+        if (!response.IsSuccessStatusCode) throw new HttpRequestException($"下载服务器返回 {(int)response.StatusCode}", null, response.StatusCode);
+        // A server that ignores the Range header sends the whole file again.
+        if (response.StatusCode != HttpStatusCode.PartialContent) offset = 0;
+        total = response.Content.Headers.ContentRange?.Length ?? (response.Content.Headers.ContentLength + offset) ?? total;
+        await using var output = new FileStream(partial, offset > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write);
+        await using var body = await response.Content.ReadAsStreamAsync(token);
+        var buffer = new byte[81920];
+        var reported = TimeSpan.MinValue;
+        var received = offset;
+        while (true)
+        {
+            using var stall = CancellationTokenSource.CreateLinkedTokenSource(token);
+            stall.CancelAfter(DownloadStallTimeout);
+            var read = await body.ReadAsync(buffer, stall.Token);
+            if (read == 0) return (received, total);
+            await output.WriteAsync(buffer.AsMemory(0, read), token);
+            received += read;
+            var rate = meter.Sample(clock.Elapsed, received);
+            if (clock.Elapsed - reported < ProgressReportInterval) continue;
+            reported = clock.Elapsed;
+            progress?.Report(new(InstallerDownloadPhase.Downloading, version, received, total, rate));
+        }
+    }
 
     private async Task AuthenticateAsync(bool force, CancellationToken token)
     {
