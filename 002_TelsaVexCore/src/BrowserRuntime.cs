@@ -141,8 +141,8 @@ namespace TelsaVex.Core
             roots.Add(OperatingSystem.IsMacOS()
                 ? Path.Combine(home, "Library", "Caches", "ms-playwright")
                 : Path.Combine(home, ".cache", "ms-playwright"));
-            // Every host other than macOS is searched with the Windows layout.
-            return ChromiumRuntime.FindExecutable(roots, OperatingSystem.IsMacOS() ? ChromiumPlatform.MacOS : ChromiumPlatform.Windows);
+            // The program runs on macOS and Linux only (XrayProvisioner.Rid), so every other host is Linux.
+            return ChromiumRuntime.FindExecutable(roots, OperatingSystem.IsMacOS() ? ChromiumPlatform.MacOS : ChromiumPlatform.Linux);
         }
 
         private static readonly SemaphoreSlim Gate = new(1);
