@@ -30,7 +30,8 @@ public sealed class ProxyProcess : IAsyncDisposable
         // run, when the directory has not been created yet.
         if (Directory.Exists(directory)) CleanupAbandonedConfigurations(directory);
         var outbounds = BuildOutbounds(proxy, localSocks5);
-        var instance = await XrayProxy.StartAsync(xray, outbounds, cancellationToken);
+        // The session's own ses_*.json in that directory, so the cleanup above covers a left-over one.
+        var instance = await XrayProxy.StartAsync(xray, Path.Combine(LocalState.PrivateDirectory(directory), sessionId + ".json"), outbounds, cancellationToken);
         return new ProxyProcess(instance);
     }
 
