@@ -87,7 +87,7 @@ public sealed class XrayProxy : IAsyncDisposable
         }
         // A process that never started has nothing to stop.
         catch (InvalidOperationException) { }
-        process.Dispose();
+        // The Process is left undisposed: a closed session's status still reads IsRunning (false).
         File.Delete(config);
     }
 }

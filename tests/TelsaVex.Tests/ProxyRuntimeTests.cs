@@ -79,7 +79,7 @@ public sealed class ProxyRuntimeTests : IAsyncLifetime
         {
             await proxy.DisposeAsync();
         }
-        Assert.False(Running(session));
+        Assert.False(Running(session) || proxy.IsRunning);
         Assert.False(File.Exists(Path.Combine(LocalState.Root, "runtime", "sessions", session + ".json")));
         // The front proxy's access log shows it dialing the node only when it is enabled.
         Assert.Equal(front, Log.Contains($"accepted tcp:127.0.0.1:{vmessPort}"));
