@@ -14,9 +14,10 @@ public class SessionRulesTests
     {
         var ownership = new SessionOwnership();
         var changes = new List<string>();
-        var expired = new TaskCompletionSource();
-        ownership.Changed += (owner, _) => { lock (changes) changes.Add(owner); };
-        ownership.Expired += () => expired.TrySetResult();
+        var expired = false;
+        var fourth = new TaskCompletionSource();
+        ownership.Changed += (owner, _) => { lock (changes) { changes.Add(owner); if (changes.Count == 4) fourth.TrySetResult(); } };
+        ownership.Expired += () => expired = true;
         var handoff = ownership.Begin("captcha", "relay", 60);
         Assert.Equal("session_human_owned", Assert.Throws<HandoffConflictException>(ownership.EnsureAgent).Code);
         Assert.Throws<HandoffConflictException>(() => ownership.Begin("again", "local", 60));
@@ -27,7 +28,8 @@ public class SessionRulesTests
         ownership.EnsureAgent();
         var local = ownership.Begin("login", "local", 1);
         Assert.Throws<HandoffConflictException>(() => ownership.EnsureRelay(local.Id));
-        await expired.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        await fourth.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.True(expired);
         Assert.Equal(("agent", (HandoffState?)null), ownership.Snapshot());
         Assert.Equal(["human", "agent", "human", "agent"], changes);
         using (ownership.AcquireAgentLease())
