@@ -48,7 +48,7 @@ public sealed class WorkspaceApi : IWorkspaceApi
         // A supplied client is disposed by Dispose too, so the caller hands over ownership.
         _http = http ?? new HttpClient(new HttpClientHandler { AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate })
         {
-            BaseAddress = new Uri("https://telsavex.example/"),
+            BaseAddress = new Uri(Environment.GetEnvironmentVariable("TELSAVEX_API_URL") is { Length: > 0 } url ? url : "https://telsavex.example/"),
             Timeout = TimeSpan.FromSeconds(30)
         };
     }
