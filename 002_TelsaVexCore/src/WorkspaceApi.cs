@@ -174,7 +174,7 @@ public sealed class WorkspaceApi : IWorkspaceApi
         await using var output = new FileStream(partial, offset > 0 ? FileMode.Append : FileMode.Create, FileAccess.Write);
         await using var body = await response.Content.ReadAsStreamAsync(token);
         var buffer = new byte[81920];
-        var reported = TimeSpan.MinValue;
+        var reported = -ProgressReportInterval;
         var received = offset;
         while (true)
         {

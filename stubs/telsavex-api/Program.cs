@@ -37,6 +37,7 @@ var teamStates = new ConcurrentDictionary<uint, TeamState>();
 var tokenRequests = 0;
 var snapshots = 0;
 var (installer, installerSha) = Installer();
+var (dropOnce, wrongDigest, rangeRequests) = (false, false, 0);
 
 app.MapPost("api/client/v1/token", (HttpContext c) =>
 {
@@ -161,13 +162,32 @@ api.MapGet("update", (HttpContext c, string? platform) => Results.Json(new
     latest_version = (string)data["update"]!["latest_version"]!,
     url = $"{c.Request.Scheme}://{c.Request.Host}/downloads/{Path.GetFileName(installer)}",
     size = new FileInfo(installer).Length,
-    sha256 = installerSha,
+    // Told to (admin/update-faults), the update announces a digest the installer does not have.
+    sha256 = wrongDigest ? new string('0', 64) : installerSha,
 }));
-app.MapGet("downloads/{name}", (string name) => name == Path.GetFileName(installer)
-    ? Results.File(installer, "application/octet-stream", enableRangeProcessing: true) : Results.NotFound());
+app.MapGet("downloads/{name}", async (HttpContext c, string name) =>
+{
+    if (name != Path.GetFileName(installer)) return Results.NotFound();
+    if (c.Request.Headers.Range.Count > 0) Interlocked.Increment(ref rangeRequests);
+    if (!dropOnce) return Results.File(installer, "application/octet-stream", enableRangeProcessing: true);
+    // Told to, one download breaks off after half of the file, as a dropped connection does.
+    dropOnce = false;
+    var bytes = await File.ReadAllBytesAsync(installer);
+    c.Response.ContentLength = bytes.Length;
+    await c.Response.Body.WriteAsync(bytes.AsMemory(0, bytes.Length / 2));
+    await c.Response.Body.FlushAsync();
+    c.Abort();
+    return Results.Empty;
+});
 
 // Admin routes for tests and manual tries: no bearer, loopback only.
-app.MapGet("admin/stats", () => new { token_requests = tokenRequests });
+app.MapGet("admin/stats", () => new { token_requests = tokenRequests, range_requests = rangeRequests });
+app.MapPost("admin/update-faults", (bool? drop_once, bool? wrong_digest) =>
+{
+    dropOnce = drop_once ?? false;
+    wrongDigest = wrong_digest ?? false;
+    return Results.Ok();
+});
 app.MapPost("admin/revoke-tokens", () => { tokens.Clear(); return Results.Ok(); });
 app.MapGet("admin/sessions/{id}", (string id) => sessions.TryGetValue(id, out var s)
     ? Results.Json(new { applied = s.Applied, snapshots = s.Snapshots, acks = s.Acks, blocks = s.Blocks, close_reason = s.CloseReason }) : Gone());
