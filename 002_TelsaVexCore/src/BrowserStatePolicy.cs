@@ -31,7 +31,7 @@ public static class BrowserStatePolicy {
   private const string LocalMarkerFile = "telsavex-browser-state.json";
 
   public const int MaxCookies = 3_000;
-  public const int MaxCookieBytes = 8192;
+  public const int MaxCookieBytes = StorageStateCodec.MaxCookieBytes;
   public const int MaxOrigins = 32;
   public const int MaxItems = 2000;
   public const int MaxKeyBytes = 1024;

@@ -106,7 +106,7 @@ public sealed class WorkspaceApi : IWorkspaceApi
     public async Task<string> DownloadInstallerAsync(ClientUpdateInfo update, string platform,
         IProgress<InstallerDownloadProgress>? progress, CancellationToken token)
     {
-        var source = new Uri(_http.BaseAddress ?? new Uri("https://telsavex.example/"), update.Url);
+        var source = _http.BaseAddress is { } api ? new Uri(api, update.Url) : new Uri(update.Url);
         var name = Path.GetFileName(source.LocalPath);
         var path = Path.Combine(Directory.CreateDirectory(DownloadFolder).FullName,
             string.IsNullOrWhiteSpace(name) ? $"TelsaVex-{update.LatestVersion}-{platform}" : name);

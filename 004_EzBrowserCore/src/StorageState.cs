@@ -33,7 +33,7 @@ public static class StorageStateValidation
 
 public static class StorageStateCodec
 {
-    /// <summary>The same cap as BrowserStatePolicy.MaxCookieBytes, on a cookie's name and value.</summary>
+    /// <summary>The cap on a cookie's name and value; BrowserStatePolicy.MaxCookieBytes is this value.</summary>
     public const int MaxCookieBytes = 8192;
 
     /// <summary>A cookie domain (leading dot ignored) is visible when it is one of the hosts or a parent of one.</summary>
