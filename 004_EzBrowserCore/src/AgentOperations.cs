@@ -35,7 +35,7 @@ public sealed class AgentOperations(CdpClient cdp, AgentSessionOptions options, 
             onBlocked(reason);
             throw new AgentBridgeException(403, "navigation_blocked", $"导航被店铺策略拒绝（{reason}）。");
         }
-        await markAgent(token);
+        await using IAsyncDisposable acting = await AgentActsAsync(token);
         string session = await PageSessionAsync(token);
         string before = await readEpoch(token);
         JsonElement reply = await cdp.SendAsync("Page.navigate", new { url = request.Url }, session, token);
@@ -85,7 +85,7 @@ public sealed class AgentOperations(CdpClient cdp, AgentSessionOptions options, 
             if (_audit.Count > 50) _audit.RemoveAt(0);
         }
         if (!allowed) throw new AgentBridgeException(403, "script_not_allowed", "脚本摘要不在允许列表中。");
-        await markAgent(token);
+        await using IAsyncDisposable acting = await AgentActsAsync(token);
         JsonElement result = await RunAsync(await PageSessionAsync(token), request.Script, token);
         // A script that ends in undefined answers null.
         return new { options.SessionId, Sha256 = sha, Result = result.ValueKind == JsonValueKind.Undefined ? (object?)null : result };
@@ -93,7 +93,7 @@ public sealed class AgentOperations(CdpClient cdp, AgentSessionOptions options, 
 
     public async Task<object> ClickAsync(AgentElementRequest request, CancellationToken token)
     {
-        await markAgent(token);
+        await using IAsyncDisposable acting = await AgentActsAsync(token);
         string session = await PageSessionAsync(token);
         JsonElement point = await OnElementAsync(session, request.Selector, request.Ref,
             "el.scrollIntoView({block: 'center', inline: 'center'}); const r = el.getBoundingClientRect(); " +
@@ -109,7 +109,7 @@ public sealed class AgentOperations(CdpClient cdp, AgentSessionOptions options, 
 
     public async Task<object> TypeAsync(AgentTypeRequest request, CancellationToken token)
     {
-        await markAgent(token);
+        await using IAsyncDisposable acting = await AgentActsAsync(token);
         string session = await PageSessionAsync(token);
         await OnElementAsync(session, request.Selector, request.Ref, "el.focus(); return true;", token);
         await cdp.SendAsync("Input.insertText", new { text = request.Text }, session, token);
@@ -118,7 +118,7 @@ public sealed class AgentOperations(CdpClient cdp, AgentSessionOptions options, 
 
     public async Task<object> SelectAsync(AgentSelectRequest request, CancellationToken token)
     {
-        await markAgent(token);
+        await using IAsyncDisposable acting = await AgentActsAsync(token);
         string session = await PageSessionAsync(token);
         JsonElement chosen = await OnElementAsync(session, request.Selector, request.Ref,
             $"const v = {Js(request.Value)}; if (!Array.from(el.options || []).some(o => o.value === v)) return false; " +
@@ -131,7 +131,7 @@ public sealed class AgentOperations(CdpClient cdp, AgentSessionOptions options, 
 
     public async Task<object> ScrollAsync(AgentScrollRequest request, CancellationToken token)
     {
-        await markAgent(token);
+        await using IAsyncDisposable acting = await AgentActsAsync(token);
         string session = await PageSessionAsync(token);
         if (request.Selector is { Length: > 0 } || request.Ref is { Length: > 0 })
             await OnElementAsync(session, request.Selector, request.Ref, "el.scrollIntoView({block: 'center'}); return true;", token);
@@ -145,7 +145,7 @@ public sealed class AgentOperations(CdpClient cdp, AgentSessionOptions options, 
         string check = request.Text is { Length: > 0 } text ? $"(document.body?.innerText ?? '').includes({Js(text)})"
             : request.Url is { Length: > 0 } url ? $"location.href.includes({Js(url)})"
             : $"!!{Find(request.Selector, request.Ref)}";
-        await markAgent(token);
+        await using IAsyncDisposable acting = await AgentActsAsync(token);
         using CancellationTokenSource limit = CancellationTokenSource.CreateLinkedTokenSource(token);
         limit.CancelAfter(TimeSpan.FromMilliseconds(Math.Max(0, request.TimeoutMs)));
         try
@@ -182,7 +182,7 @@ public sealed class AgentOperations(CdpClient cdp, AgentSessionOptions options, 
             files.Add(full);
         }
         if (files.Count == 0) throw new AgentBridgeException(400, "upload_files_required", "没有要上传的文件。");
-        await markAgent(token);
+        await using IAsyncDisposable acting = await AgentActsAsync(token);
         string session = await PageSessionAsync(token);
         JsonElement element = await RunAsync(session, Find(request.Selector, request.Ref), token, byValue: false);
         if (!element.TryGetProperty("objectId", out JsonElement objectId))
@@ -240,7 +240,7 @@ public sealed class AgentOperations(CdpClient cdp, AgentSessionOptions options, 
     {
         List<AgentTab> tabs = await TabListAsync(token);
         AgentTabPolicy.Find(tabs, tabId);
-        await markAgent(token);
+        await using IAsyncDisposable acting = await AgentActsAsync(token);
         string session = await AttachAsync(tabId, token);
         await cdp.SendAsync("Page.bringToFront", null, session, token);
         _active = tabId;
@@ -252,7 +252,7 @@ public sealed class AgentOperations(CdpClient cdp, AgentSessionOptions options, 
     {
         List<AgentTab> tabs = await TabListAsync(token);
         AgentTabPolicy.EnsureClosable(tabs, tabId);
-        await markAgent(token);
+        await using IAsyncDisposable acting = await AgentActsAsync(token);
         string? next = AgentTabPolicy.NextActive(tabs, tabId);
         await cdp.SendAsync("Target.closeTarget", new { targetId = tabId }, null, token);
         lock (_sessions) _sessions.Remove(tabId);
@@ -317,6 +317,21 @@ public sealed class AgentOperations(CdpClient cdp, AgentSessionOptions options, 
             try { await cdp.SendAsync("Page.stopScreencast", null, session); }
             catch (Exception) { }
         }
+    }
+
+    /// <summary>
+    /// The agent is the actor until the returned scope ends, and the person again after it, so the extension
+    /// leaves what the page does meanwhile out of a person's recording.
+    /// </summary>
+    private async Task<IAsyncDisposable> AgentActsAsync(CancellationToken token)
+    {
+        await markAgent(token);
+        return new ActorScope(markHuman);
+    }
+
+    private sealed class ActorScope(Func<CancellationToken, Task> markHuman) : IAsyncDisposable
+    {
+        public async ValueTask DisposeAsync() => await markHuman(CancellationToken.None);
     }
 
     private async Task<List<AgentTab>> TabListAsync(CancellationToken token)
