@@ -7,11 +7,17 @@ using Xunit;
 
 namespace TelsaVex.Tests;
 
-/// <summary>Starts the built API stand-in (stubs/telsavex-api) on free ports and points WorkspaceApi at it.</summary>
+/// <summary>
+/// Starts the built API stand-in (stubs/telsavex-api: API on a free port, store sites on 443) and the VMess node
+/// stand-in (stubs/vmess-node), points WorkspaceApi at them, and gives the browser a HOME whose NSS database trusts
+/// the stand-in's CA and whose Playwright cache holds Debian's Chromium, so a launch runs as for a user.
+/// </summary>
 public sealed class ApiStandIn : IDisposable
 {
     public const string Key = "tvk_demo_3f9a2c7e41b84d0f";
-    private readonly Process _process;
+    private readonly Process _process, _node;
+    private readonly string? _home = Environment.GetEnvironmentVariable("HOME");
+    private readonly string _browserHome = Directory.CreateTempSubdirectory("telsavex-home-").FullName;
     public HttpClient Admin { get; }
 
     public ApiStandIn()
@@ -20,13 +26,39 @@ public sealed class ApiStandIn : IDisposable
         var bin = new DirectoryInfo(AppContext.BaseDirectory);
         var root = bin.Parent!.Parent!.Parent!.Parent!.Parent!.FullName;
         var dll = Path.Combine(root, "stubs", "telsavex-api", "bin", bin.Parent.Name, bin.Name, "TelsaVex.StandIn.Api.dll");
-        _process = Process.Start(new ProcessStartInfo("dotnet", [dll, "--urls", "http://127.0.0.1:0", "--store-port", "0"]) { RedirectStandardOutput = true })!;
-        string? line;
-        while ((line = _process.StandardOutput.ReadLine()) is not null && !line.StartsWith("API ")) { }
-        var url = line?[4..] ?? throw new InvalidOperationException("API stand-in did not start: " + dll);
+        _process = Process.Start(new ProcessStartInfo("dotnet", [dll, "--urls", "http://127.0.0.1:0", "--store-port", "443"]) { RedirectStandardOutput = true })!;
+        var url = Line(_process, "API ") ?? throw new InvalidOperationException("API stand-in did not start: " + dll);
+        var ca = Line(_process, " CA ")!;
         _ = _process.StandardOutput.BaseStream.CopyToAsync(Stream.Null);
+        _node = Process.Start(new ProcessStartInfo("v2ray", ["-c", Path.Combine(root, "stubs", "vmess-node", "config.json")]) { RedirectStandardOutput = true })!;
+        if (Line(_node, " started") is null) throw new InvalidOperationException("v2ray did not start");
+        _ = _node.StandardOutput.BaseStream.CopyToAsync(Stream.Null);
+        var nss = "sql:" + Path.Combine(_browserHome, ".pki", "nssdb");
+        Directory.CreateDirectory(nss[4..]);
+        Run("certutil", "-d", nss, "-N", "--empty-password");
+        Run("certutil", "-d", nss, "-A", "-t", "C,,", "-n", "TelsaVex Stand-in CA", "-i", ca);
+        var chrome = Path.Combine(_browserHome, ".cache", "ms-playwright", "chromium-1255", "chrome-linux64", "chrome");
+        Directory.CreateDirectory(Path.GetDirectoryName(chrome)!);
+        File.WriteAllText(chrome, "#!/bin/sh\nexec chromium \"$@\"\n");
+        File.SetUnixFileMode(chrome, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        Environment.SetEnvironmentVariable("HOME", _browserHome);
         Environment.SetEnvironmentVariable("TELSAVEX_API_URL", url);
         Admin = new HttpClient { BaseAddress = new Uri(url + "admin/") };
+    }
+
+    /// <summary>The rest of the first output line that holds the marker, or null when the process ends first.</summary>
+    private static string? Line(Process process, string marker)
+    {
+        string? line;
+        while ((line = process.StandardOutput.ReadLine()) is not null && !line.Contains(marker)) { }
+        return line?[(line.IndexOf(marker) + marker.Length)..];
+    }
+
+    private static void Run(string file, params string[] args)
+    {
+        using var process = Process.Start(file, args);
+        process.WaitForExit();
+        if (process.ExitCode != 0) throw new InvalidOperationException(file + " failed");
     }
 
     public async Task<int> TokenRequestsAsync() =>
@@ -35,10 +67,15 @@ public sealed class ApiStandIn : IDisposable
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("TELSAVEX_API_URL", null);
+        Environment.SetEnvironmentVariable("HOME", _home);
         Admin.Dispose();
-        _process.Kill(true);
-        _process.WaitForExit();
-        _process.Dispose();
+        foreach (var process in new[] { _process, _node })
+        {
+            process.Kill(true);
+            process.WaitForExit();
+            process.Dispose();
+        }
+        Directory.Delete(_browserHome, recursive: true);
     }
 }
 
