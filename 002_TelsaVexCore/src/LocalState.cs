@@ -6,7 +6,7 @@ namespace TelsaVex.Core;
 public static class LocalState
 {
     public static string Root { get; } = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TelsaVex");
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "TelsaVex");
 
     public static string PrivateDirectory(string path)
     {
