@@ -1,3 +1,4 @@
+using System;
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
@@ -16,4 +17,8 @@ public partial class App : Application
             desktop.MainWindow = new MainWindow();
         base.OnFrameworkInitializationCompleted();
     }
+
+    MainWindow? Workbench => (ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow as MainWindow;
+    void Restore_Click(object? sender, EventArgs e) => Workbench?.RestoreWorkbench();
+    void Exit_Click(object? sender, EventArgs e) => Workbench?.RequestExit();
 }
