@@ -57,20 +57,20 @@ public static class ProfilePreparer
     {
         var hashes = new Dictionary<string, string>(StringComparer.Ordinal)
         {
-            ["browser-controls.js"] = "3479630a6324833aa0f6ea4c81ea7d14c7d569413069130b2c8aada268fbd3d0",
-            ["browser-navigation.js"] = "b2bd3e212b02a3e3f4dc71f1ee8c6688856e863dab610015bfa42ef71f95e997",
-            ["browser-recording.js"] = "0a9ff2a7c97facee694896750cde9bd2b2e588513af8c09b5954a2367acfb06d",
-            ["browser-storage.js"] = "2df19ae08c7d47453ab76dfb2a0409108374b5b1b807fc7ce4b2e131da6569a6",
-            ["browser-worker.js"] = "66c2ea223c8890301d628d146142004598dee815f3a34f5d1d5fab6214e5f852",
-            ["content.js"] = "50c906c1ffc0ad6f350d5ea72c138bee0d15a0048ddc20f8ec980cba27da8ba3",
-            ["login-guard.js"] = "a422de815124f102db3985218c3da567b959ca39a0ca56383f8c13ef4af6fa53",
-            ["login.js"] = "6bf46e5fd605ba9f08b30b083124bb7070f86cf62d75d6ce80b6eb988235f9b7",
-            ["manifest.json"] = "0ea82dba5008b2a98e86444a784da2e7841b93fae44f5af00ff3e54aa1131dbd",
-            ["navigation.js"] = "3553b7e5a561ad90baf1c411647286fb39a84ba522cfec52e604118c660af326",
-            ["popup.css"] = "ab670a2dc4ea399c612fe4ccbea29e786db395054602177224ffc6098f930694",
-            ["popup.html"] = "aafbe2e431428a496b2d3877495a4ad2f92b67a731c4523aa33d3e8d8614a110",
-            ["popup.js"] = "980d574eee581163a0cffd3945881347d98b85cb61e8b87dea5825a2bdd4de09",
-            ["worker.js"] = "135810c4c4007499916a258f7c3040c9ba056ac78b3e42c93dac27ec3ff6a335"
+            ["browser-controls.js"] = "09a90c1cdc81bc4497ab08de4148f5bc5f284ea62264aa78788c424c21596cab",
+            ["browser-navigation.js"] = "570c633301c32c335e8fa9c4ad1bad186f98c941545f58123c1056b713d0a50a",
+            ["browser-recording.js"] = "22138c3f7ee04493ec7f81955798682cadc62a7f858188c1d1c4e842ed9172e9",
+            ["browser-storage.js"] = "9e4118ea0c03f116d1ebc59a2de36772b27ca462866010febcaf46f2caab8791",
+            ["browser-worker.js"] = "b8b84f5e79312ba6ccfa245844b47d4b60484707da5b3fd8abd3535f95ada24c",
+            ["content.js"] = "2093dcf73a1163e512e4468e1223333f7debc813e704880e471d0cfb4fcc3d10",
+            ["login-guard.js"] = "26a021213799bb6c9326a468a8d0ed3eebc1d64f8cbd0f81191590cba2b26d2b",
+            ["login.js"] = "984de147a28406dbc17ef5267ccff3a2733e0195e698b95e823962c86c76bcbe",
+            ["manifest.json"] = "856410c8935a300bfff5c42b25c486bfee1238d2283f23f501e51f9db3a812d4",
+            ["navigation.js"] = "c44493784c61553f56707e7eb63c1744592608e9855c4aebbeccbad1ac196437",
+            ["popup.css"] = "3ed19fc3bd89e56d1a43ad6c2a2c1a2a4a1eb6f526ddd97e1894b29b89e15a5e",
+            ["popup.html"] = "5a009f751a7b2beb09771561ea633510df222b6a4c054809b592bb28cba4e343",
+            ["popup.js"] = "04d2d91bb2e118b638df83c9901388c55db8bb2f55e770f5f27af71a913c0b23",
+            ["worker.js"] = "1c69ad2d247e9a914ef28c76d3850b83740e7cc5097a1e6b21b5fa25cfbae418"
         };
         EzBrowser.Core.ExtensionBundle.Verify(extensionPath, hashes,
             "MIIBIjANBgkqhkiG9w0BAQEFAAOCAQ8AMIIBCgKCAQEAwT6ifyBatdPWlwiIEvOo23xqh+LkvWIQF6UBQLJ3s+ecy+k5Qq0WuzEYtU763+1E1hnw5015UO2C0pvjRVS0cDcU1181O8chqgdYTJidYyv8EwQ4R9QmQ/I6r+5hj0Jygi2KlBfhJCAOWA336wqDGB9ADtcTCxGWnUBUk6944CIsm7St/2CtWUTum7K5qqbZAV9M6epeipiuzkeMLn96n+pghyNbtbCIYl/j9jPytCJXqtKPWz5dXAe54B/zceQsMoYbo6i8F7srAdbj3NGimCiFToXStSVzTXshXuuHgA1VMd/MtQ288Yisq3MJp0vA/2QddWfo+pmFBHcVboSn8wIDAQAB");
