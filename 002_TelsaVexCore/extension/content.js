@@ -6,9 +6,9 @@
     const name = element.getAttribute('name');
     if (name) return `${element.localName}[name="${CSS.escape(name)}"]`;
     const parent = element.parentElement;
-    if (!parent) return element.localName;
-    const index = [...parent.children].filter(child => child.localName === element.localName).indexOf(element) + 1;
-    return `${selector(parent)} > ${element.localName}:nth-of-type(${index})`;
+    if (!parent || element === document.body) return element.localName;
+    const same = [...parent.children].filter(child => child.localName === element.localName);
+    return `${selector(parent)} > ${element.localName}` + (same.length > 1 ? `:nth-of-type(${same.indexOf(element) + 1})` : '');
   };
   const send = (event, entry) => {
     if (!event.isTrusted || !(event.target instanceof Element)) return;

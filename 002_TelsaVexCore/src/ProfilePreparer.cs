@@ -62,7 +62,7 @@ public static class ProfilePreparer
             ["browser-recording.js"] = "22138c3f7ee04493ec7f81955798682cadc62a7f858188c1d1c4e842ed9172e9",
             ["browser-storage.js"] = "9e4118ea0c03f116d1ebc59a2de36772b27ca462866010febcaf46f2caab8791",
             ["browser-worker.js"] = "b8b84f5e79312ba6ccfa245844b47d4b60484707da5b3fd8abd3535f95ada24c",
-            ["content.js"] = "2093dcf73a1163e512e4468e1223333f7debc813e704880e471d0cfb4fcc3d10",
+            ["content.js"] = "b6e1cb3943bf866023fcd109d02cacdd47aa6f19b4cfc0bcd66e1a3ce08dd769",
             ["login-guard.js"] = "26a021213799bb6c9326a468a8d0ed3eebc1d64f8cbd0f81191590cba2b26d2b",
             ["login.js"] = "984de147a28406dbc17ef5267ccff3a2733e0195e698b95e823962c86c76bcbe",
             ["manifest.json"] = "856410c8935a300bfff5c42b25c486bfee1238d2283f23f501e51f9db3a812d4",
