@@ -1,5 +1,5 @@
-// localStorage per origin, read and written inside a page of that origin: a tab already showing it, else the origin's
-// bootstrap page (BrowserStatePolicy.BootstrapUrl: /robots.txt) opened in the background and closed afterwards.
+// localStorage per origin, read and written inside the origin's bootstrap page (BrowserStatePolicy.BootstrapUrl:
+// /robots.txt), opened in a background tab and closed afterwards.
 const bootstrapTabs = new Set();
 const bootstrapTimeout = 12000; // BrowserStatePolicy.BootstrapTimeout
 
@@ -21,17 +21,11 @@ function loaded(tabId) {
 
 // The page script's result, or undefined when no page of the origin loaded in time.
 async function inOrigin(origin, func, args) {
-  const run = async tabId => (await chrome.scripting.executeScript({ target: { tabId }, func, args }))[0].result;
-  const open = (await chrome.tabs.query({ status: 'complete' })).find(tab => {
-    try { return new URL(tab.url).origin === origin; } catch { return false; }
-  });
-  if (open) {
-    try { return await run(open.id); } catch { /* an error page of the origin: use the bootstrap page */ }
-  }
   const tab = await chrome.tabs.create({ url: origin.replace(/\/+$/, '') + '/robots.txt', active: false });
   bootstrapTabs.add(tab.id);
   try {
-    return (await loaded(tab.id)) ? await run(tab.id) : undefined;
+    if (!await loaded(tab.id)) return undefined;
+    return (await chrome.scripting.executeScript({ target: { tabId: tab.id }, func, args }))[0].result;
   } catch {
     return undefined;
   } finally {

@@ -60,7 +60,7 @@ public static class ProfilePreparer
             ["browser-controls.js"] = "09a90c1cdc81bc4497ab08de4148f5bc5f284ea62264aa78788c424c21596cab",
             ["browser-navigation.js"] = "570c633301c32c335e8fa9c4ad1bad186f98c941545f58123c1056b713d0a50a",
             ["browser-recording.js"] = "22138c3f7ee04493ec7f81955798682cadc62a7f858188c1d1c4e842ed9172e9",
-            ["browser-storage.js"] = "9e4118ea0c03f116d1ebc59a2de36772b27ca462866010febcaf46f2caab8791",
+            ["browser-storage.js"] = "9ba06fa4f9e700cd6cc48dc9ccf240413849a7339e48e04501cb11c286511e95",
             ["browser-worker.js"] = "b8b84f5e79312ba6ccfa245844b47d4b60484707da5b3fd8abd3535f95ada24c",
             ["content.js"] = "b6e1cb3943bf866023fcd109d02cacdd47aa6f19b4cfc0bcd66e1a3ce08dd769",
             ["login-guard.js"] = "26a021213799bb6c9326a468a8d0ed3eebc1d64f8cbd0f81191590cba2b26d2b",

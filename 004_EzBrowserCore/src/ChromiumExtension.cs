@@ -54,22 +54,29 @@ public sealed class ChromiumExtension(ICdpTransport cdp, string extensionId, str
         {
             var url = $"chrome-extension://{_extensionId}/{_script}";
             await _cdp.SendAsync("Target.setDiscoverTargets", new { discover = true }, cancellationToken: budget.Token);
-            for (var attempt = 0; ; attempt++)
+            for (var attempt = 0; ; attempt++, await Task.Delay(100, budget.Token))
             {
-                var targets = await _cdp.SendAsync("Target.getTargets", cancellationToken: budget.Token);
-                var worker = targets.GetProperty("targetInfos").EnumerateArray().FirstOrDefault(target =>
-                    target.GetProperty("type").GetString() == "service_worker" && target.GetProperty("url").GetString() == url);
+                var targets = (await _cdp.SendAsync("Target.getTargets", cancellationToken: budget.Token)).GetProperty("targetInfos").EnumerateArray().ToList();
+                var worker = targets.FirstOrDefault(target => target.GetProperty("type").GetString() == "service_worker" && target.GetProperty("url").GetString() == url);
                 if (worker.ValueKind == JsonValueKind.Object)
                 {
-                    var attached = await _cdp.SendAsync("Target.attachToTarget",
-                        new { targetId = worker.GetProperty("targetId").GetString(), flatten = true }, cancellationToken: budget.Token);
-                    var session = attached.GetProperty("sessionId").GetString()!;
-                    await ReadyAsync(session, budget.Token);
+                    var session = await AttachToAsync(worker, budget.Token);
+                    // The first evaluate may run before the worker's script has: wait until its globals exist.
+                    while ((await _cdp.SendAsync("Runtime.evaluate", new { expression = "typeof configureSession === 'function'", returnByValue = true },
+                        session, budget.Token)).GetProperty("result").GetProperty("value").ValueKind != JsonValueKind.True) await Task.Delay(50, budget.Token);
                     return session;
                 }
-                // A worker idle too long has stopped; it has no target until it is started again.
-                if (attempt % 10 == 0) await WakeAsync(budget.Token);
-                await Task.Delay(100, budget.Token);
+                // A worker left idle has stopped and has no target until a page session starts it again.
+                var page = targets.FirstOrDefault(target => target.GetProperty("type").GetString() == "page");
+                if (attempt % 10 != 0 || page.ValueKind != JsonValueKind.Object) continue;
+                var pageSession = await AttachToAsync(page, budget.Token);
+                try
+                {
+                    await _cdp.SendAsync("ServiceWorker.enable", null, pageSession, budget.Token);
+                    await _cdp.SendAsync("ServiceWorker.startWorker", new { scopeURL = $"chrome-extension://{_extensionId}/" }, pageSession, budget.Token);
+                }
+                catch (InvalidOperationException) { /* not registered yet: a later round finds or wakes it */ }
+                finally { await _cdp.SendAsync("Target.detachFromTarget", new { sessionId = pageSession }, cancellationToken: budget.Token); }
             }
         }
         catch (OperationCanceledException) when (!token.IsCancellationRequested)
@@ -78,33 +85,9 @@ public sealed class ChromiumExtension(ICdpTransport cdp, string extensionId, str
         }
     }
 
-    // The first evaluate may run before the worker's script has: wait until its globals exist.
-    private async Task ReadyAsync(string session, CancellationToken token)
-    {
-        while (true)
-        {
-            var reply = await _cdp.SendAsync("Runtime.evaluate",
-                new { expression = "typeof configureSession === 'function'", returnByValue = true }, session, token);
-            if (reply.GetProperty("result").TryGetProperty("value", out var ready) && ready.ValueKind == JsonValueKind.True) return;
-            await Task.Delay(50, token);
-        }
-    }
-
-    private async Task WakeAsync(CancellationToken token)
-    {
-        var targets = await _cdp.SendAsync("Target.getTargets", cancellationToken: token);
-        var page = targets.GetProperty("targetInfos").EnumerateArray().FirstOrDefault(target => target.GetProperty("type").GetString() == "page");
-        if (page.ValueKind != JsonValueKind.Object) return;
-        var session = (await _cdp.SendAsync("Target.attachToTarget",
-            new { targetId = page.GetProperty("targetId").GetString(), flatten = true }, cancellationToken: token)).GetProperty("sessionId").GetString();
-        try
-        {
-            await _cdp.SendAsync("ServiceWorker.enable", null, session, token);
-            await _cdp.SendAsync("ServiceWorker.startWorker", new { scopeURL = $"chrome-extension://{_extensionId}/" }, session, token);
-        }
-        catch (InvalidOperationException) { /* not registered yet: the next round finds or wakes it */ }
-        finally { await _cdp.SendAsync("Target.detachFromTarget", new { sessionId = session }, cancellationToken: token); }
-    }
+    private async Task<string> AttachToAsync(JsonElement target, CancellationToken token) =>
+        (await _cdp.SendAsync("Target.attachToTarget", new { targetId = target.GetProperty("targetId").GetString(), flatten = true },
+            cancellationToken: token)).GetProperty("sessionId").GetString()!;
 
     private Task<JsonElement> CallAsync(string function, CancellationToken token, bool redact, params object?[] arguments) =>
         EvaluateAsync($"{function}({string.Join(",", arguments.Select(argument => JsonSerializer.Serialize(argument)))})", token, redact);
