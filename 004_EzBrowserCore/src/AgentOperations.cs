@@ -181,7 +181,6 @@ public sealed class AgentOperations(CdpClient cdp, AgentSessionOptions options, 
             if (!File.Exists(full)) throw new AgentBridgeException(404, "upload_file_not_found", $"上传文件不存在：{file}");
             files.Add(full);
         }
-        if (files.Count == 0) throw new AgentBridgeException(400, "upload_files_required", "没有要上传的文件。");
         await using IAsyncDisposable acting = await AgentActsAsync(token);
         string session = await PageSessionAsync(token);
         JsonElement element = await RunAsync(session, Find(request.Selector, request.Ref), token, byValue: false);
