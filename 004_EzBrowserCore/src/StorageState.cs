@@ -33,7 +33,9 @@ public sealed class StorageStateService(ChromiumStorageStateBackend backend, Sto
                 .Select(pair => new BrowserStateOrigin { Origin = StorageStateCodec.NormalizeOrigin(pair.Key, _hosts) ?? "", Items = pair.Value })
                 .Where(origin => origin.Origin.Length > 0).ToList()
         };
-        return new { state };
+        // Serialized here: a JsonElement is written as it is, so no naming policy of the bridge can
+        // rename localStorage keys (dictionary keys) on the way out.
+        return new { state = JsonSerializer.SerializeToElement(state) };
     }
 
     /// <summary>
