@@ -30,13 +30,13 @@ public static class BrowserStatePolicy {
   /// <summary>Marker file recording the team revision this client last saved or restored.</summary>
   private const string LocalMarkerFile = "telsavex-browser-state.json";
 
-  public const int MaxCookies = 3_000;
+  public const int MaxCookies = StorageStateCodec.MaxCookies;
   public const int MaxCookieBytes = StorageStateCodec.MaxCookieBytes;
-  public const int MaxOrigins = 32;
-  public const int MaxItems = 2000;
-  public const int MaxKeyBytes = 1024;
-  public const int MaxValueBytes = 512 * 1024;
-  public const int MaxSnapshotBytes = 4 * 1024 * 1024;
+  public const int MaxOrigins = StorageStateCodec.MaxOrigins;
+  public const int MaxItems = StorageStateCodec.MaxItems;
+  public const int MaxKeyBytes = StorageStateCodec.MaxKeyBytes;
+  public const int MaxValueBytes = StorageStateCodec.MaxValueBytes;
+  public const int MaxSnapshotBytes = StorageStateCodec.MaxSnapshotBytes;
 
   public const string NothingSavedMessage = "云端尚无登录状态，登录后将自动同步给团队";
   public const string AlreadyCurrentMessage = "本机已是最新的团队登录状态";

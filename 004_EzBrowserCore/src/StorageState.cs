@@ -133,7 +133,7 @@ public static class StorageStateCodec
 {
     /// <summary>The cap on a cookie's name and value; BrowserStatePolicy.MaxCookieBytes is this value.</summary>
     public const int MaxCookieBytes = 8192;
-    // The other limits of a state; BrowserStatePolicy holds the same values.
+    // The other limits of a state; BrowserStatePolicy takes these values.
     public const int MaxCookies = 3_000;
     public const int MaxOrigins = 32;
     public const int MaxItems = 2000;
