@@ -217,7 +217,7 @@ public sealed class Workspace : IAsyncDisposable
         }, TelsaVex.Client.Services.ClientLog.Error);
         // Token and port are persisted only after Start succeeds. _bridge is assigned last, so a
         // failed start can be retried.
-        try { server.Start(); LocalState.SaveBridge(port, token); _bridge = server; }
+        try { server.Start(); LocalState.SaveBridge(server.Port, token); _bridge = server; }
         catch { server.Dispose(); throw; }
     }
 

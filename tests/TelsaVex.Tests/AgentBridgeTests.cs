@@ -1,0 +1,82 @@
+using System.Net;
+using System.Text;
+using System.Text.Json;
+using TelsaVex.Client.Services;
+using TelsaVex.Core;
+
+namespace TelsaVex.Tests;
+
+[Collection("workspace")]
+public sealed class AgentBridgeTests : IClassFixture<ApiStandIn>
+{
+    /// <summary>A connected workspace with its bridge on a free port, reached as an agent would: port and token from agent-bridge.json.</summary>
+    private static async Task<(Workspace, HttpClient)> BridgeAsync()
+    {
+        var workspace = new Workspace();
+        await workspace.ConnectAsync(ApiStandIn.Key);
+        workspace.StartBridge(0);
+        var file = JsonDocument.Parse(File.ReadAllText(LocalState.BridgePath)).RootElement;
+        var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{file.GetProperty("port")}/v1/") };
+        http.DefaultRequestHeaders.Authorization = new("Bearer", file.GetProperty("token").GetString());
+        return (workspace, http);
+    }
+
+    private static async Task<(int, JsonElement)> SendAsync(HttpClient http, string route, string? body = null)
+    {
+        using var response = body is null ? await http.GetAsync(route)
+            : await http.PostAsync(route, new StringContent(body, Encoding.UTF8, "application/json"));
+        return ((int)response.StatusCode, JsonDocument.Parse(await response.Content.ReadAsStringAsync()).RootElement);
+    }
+
+    [Fact]
+    public async Task AgentLaunchesReadsAndClosesASessionOverHttp()
+    {
+        var (workspace, http) = await BridgeAsync();
+        await using var _ = workspace;
+        var (status, manifest) = await SendAsync(http, "manifest");
+        Assert.Equal((200, workspace.BridgePort), (status, manifest.GetProperty("bridge").GetProperty("port").GetInt32()));
+        var launchPath = manifest.GetProperty("accounts")[0].GetProperty("launch_path").GetString()!;
+        var (launched, state) = await SendAsync(http, launchPath[4..], "{\"allow_login\":true}");
+        Assert.Equal((200, "active"), (launched, state.GetProperty("status").GetString()));
+        var id = state.GetProperty("session_id").GetString();
+        Assert.Equal("agent", (await SendAsync(http, $"sessions/{id}")).Item2.GetProperty("owner").GetString());
+        Assert.Equal(409, (await SendAsync(http, launchPath[4..], "{}")).Item1);
+        Assert.Equal((200, true), ((await SendAsync(http, $"sessions/{id}/close", "")).Item1, workspace.Sessions.Count == 0));
+    }
+
+    [Theory]
+    [InlineData(null, 401)]
+    [InlineData("Bearer wrong", 401)]
+    [InlineData("TOKEN", 401)]
+    [InlineData("Bearer TOKEN", 200)]
+    public async Task EveryRequestNeedsTheBearerToken(string? header, int expected)
+    {
+        var (workspace, http) = await BridgeAsync();
+        await using var _ = workspace;
+        var token = http.DefaultRequestHeaders.Authorization!.Parameter!;
+        http.DefaultRequestHeaders.Remove("Authorization");
+        if (header is not null) http.DefaultRequestHeaders.TryAddWithoutValidation("Authorization", header.Replace("TOKEN", token));
+        Assert.Equal(expected, (await SendAsync(http, "manifest")).Item1);
+    }
+
+    [Theory]
+    [InlineData("sessions/nope", null, 404, "not_found")]
+    [InlineData("sessions/nope/navigate", "{}", 404, "not_found")]
+    [InlineData("sessions/nope/events", null, 404, "not_found")]
+    [InlineData("sessions/nope/events?after=-1", null, 400, "bad_request")]
+    [InlineData("accounts/999/launch", "", 404, "not_found")]
+    [InlineData("accounts/101/launch", "{\"allow_login\":", 400, "bad_request")]
+    [InlineData("accounts/x/launch", "{}", 400, "bad_request")]
+    [InlineData("nothing/here", null, 404, "not_found")]
+    [InlineData("accounts/103/launch", "{}", 500, "internal_error")]
+    public async Task FailuresAnswerWithStatusAndCode(string route, string? body, int status, string code)
+    {
+        var (workspace, http) = await BridgeAsync();
+        await using var _ = workspace;
+        var logged = File.Exists(ClientLog.Path) ? new FileInfo(ClientLog.Path).Length : 0;
+        var (answered, error) = await SendAsync(http, route, body);
+        Assert.Equal((status, code), (answered, error.GetProperty("error").GetString()));
+        // Only the unexpected failure (the blocked account) is logged.
+        Assert.Equal(status == 500, File.Exists(ClientLog.Path) && new FileInfo(ClientLog.Path).Length > logged);
+    }
+}
