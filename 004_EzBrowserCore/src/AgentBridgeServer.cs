@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 
 namespace EzBrowser.Core;
@@ -54,7 +55,9 @@ public sealed class AgentBridgeServer(int port, string token, AgentBridgeHandler
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
     {
         PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower,
-        DictionaryKeyPolicy = JsonNamingPolicy.SnakeCaseLower
+        DictionaryKeyPolicy = JsonNamingPolicy.SnakeCaseLower,
+        // The messages are Chinese; agents read them as text, not inside HTML.
+        Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
     };
     private readonly HttpListener _listener = new();
     private readonly CancellationTokenSource _stop = new();

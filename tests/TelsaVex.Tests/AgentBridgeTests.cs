@@ -1,6 +1,7 @@
 using System.Net;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using TelsaVex.Client.Services;
 using TelsaVex.Core;
 
@@ -78,5 +79,24 @@ public sealed class AgentBridgeTests : IClassFixture<ApiStandIn>
         Assert.Equal((status, code), (answered, error.GetProperty("error").GetString()));
         // Only the unexpected failure (the blocked account) is logged.
         Assert.Equal(status == 500, File.Exists(ClientLog.Path) && new FileInfo(ClientLog.Path).Length > logged);
+    }
+
+    [Fact]
+    public async Task EventStreamFollowsAHandoffAndEndsAtSessionClosing()
+    {
+        var (workspace, http) = await BridgeAsync();
+        await using var _ = workspace;
+        var id = (await SendAsync(http, "accounts/101/launch", "{}")).Item2.GetProperty("session_id").GetString();
+        var handoff = (await SendAsync(http, $"sessions/{id}/handoff", "{\"reason\":\"captcha\"}")).Item2.GetProperty("id");
+        Assert.Equal(409, (await SendAsync(http, $"sessions/{id}/navigate", "{\"url\":\"https://seller.shop-a.test/\"}")).Item1);
+        Assert.Equal(200, (await SendAsync(http, $"sessions/{id}/resume", $"{{\"handoff_id\":\"{handoff}\"}}")).Item1);
+        using var request = new HttpRequestMessage(HttpMethod.Get, $"sessions/{id}/events") { Headers = { { "Last-Event-ID", "1" } } };
+        using var stream = await http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
+        var closed = SendAsync(http, $"sessions/{id}/close", "");
+        var text = await stream.Content.ReadAsStringAsync();
+        await closed;
+        var events = Regex.Matches(text, "^id: (\\d+)\nevent: (.+)$", RegexOptions.Multiline).Select(m => (long.Parse(m.Groups[1].Value), m.Groups[2].Value)).ToList();
+        Assert.True(events[0].Item1 > 1);
+        Assert.Equal(new[] { "owner_changed", "owner_changed", "session_closing" }, events.Select(e => e.Item2).Where(t => t is "owner_changed" or "session_closing"));
     }
 }
