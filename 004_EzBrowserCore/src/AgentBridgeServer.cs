@@ -125,11 +125,13 @@ public sealed class AgentBridgeServer(int port, string token, AgentBridgeHandler
                 AgentBridgeException bridge => (bridge.Status, bridge.Code),
                 HandoffConflictException conflict => (409, conflict.Code),
                 KeyNotFoundException => (404, "not_found"),
-                ArgumentException or JsonException => (400, "bad_request"),
+                // A screencast asked for without the WebSocket upgrade.
+                ArgumentException or JsonException or WebSocketException { WebSocketErrorCode: WebSocketError.NotAWebSocket } => (400, "bad_request"),
                 _ => (500, "internal_error")
             };
             // A stopped bridge or an agent that hung up on a stream has nobody left to answer.
-            if (_stop.IsCancellationRequested || error is HttpListenerException or IOException or WebSocketException or ObjectDisposedException) return;
+            if (_stop.IsCancellationRequested || error is HttpListenerException or IOException or ObjectDisposedException
+                || error is WebSocketException && status != 400) return;
             if (status == 500) log("Agent bridge request failed", error);
             try { await WriteAsync(response, status, new { error = code, message = error.Message }); } catch { }
         }
