@@ -130,7 +130,7 @@ public sealed class AgentBridgeServer(int port, string token, AgentBridgeHandler
                 _ => (500, "internal_error")
             };
             // A stopped bridge or an agent that hung up on a stream has nobody left to answer.
-            if (_stop.IsCancellationRequested || error is HttpListenerException or IOException or ObjectDisposedException
+            if (_stop.IsCancellationRequested || error is HttpListenerException or ObjectDisposedException
                 || error is WebSocketException && status != 400) return;
             if (status == 500) log("Agent bridge request failed", error);
             try { await WriteAsync(response, status, new { error = code, message = error.Message }); } catch { }
