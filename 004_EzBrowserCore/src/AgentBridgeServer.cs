@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text;
@@ -68,18 +67,10 @@ public sealed class AgentBridgeServer(int port, string token, AgentBridgeHandler
     public void Start()
     {
         // HttpListener cannot bind port 0, so a free port is asked of the system first.
-        Port = port == 0 ? FreePort() : port;
+        Port = port == 0 ? Loopback.FreePort() : port;
         _listener.Prefixes.Add($"http://127.0.0.1:{Port}/");
         _listener.Start();
         _ = AcceptAsync();
-    }
-
-    private static int FreePort()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        try { return ((IPEndPoint)probe.LocalEndpoint).Port; }
-        finally { probe.Stop(); }
     }
 
     private async Task AcceptAsync()

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 
@@ -26,10 +24,7 @@ public sealed class XrayProxy : IAsyncDisposable
     {
         // Xray listens with SO_REUSEPORT, so a taken port would not fail: the port is one the system
         // just handed out as free.
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        var port = EzBrowser.Core.Loopback.FreePort();
         var inbound = new { listen = "127.0.0.1", port, protocol = "socks", settings = new { udp = false, auth = "noauth" } };
         await File.WriteAllTextAsync(config, JsonSerializer.Serialize(new
         {
