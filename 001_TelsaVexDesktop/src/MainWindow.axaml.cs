@@ -74,7 +74,7 @@ public partial class MainWindow : Window
 
     async void OnOpened(object? sender, EventArgs e)
     {
-        if (!File.Exists(RememberPath)) return;
+        if (_workspace is null || !File.Exists(RememberPath)) return;
         try
         {
             var saved = await SecureSettings.LoadAsync();
