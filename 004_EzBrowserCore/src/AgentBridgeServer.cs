@@ -89,6 +89,8 @@ public sealed class AgentBridgeServer(int port, string token, AgentBridgeHandler
     private async Task HandleAsync(HttpListenerContext context)
     {
         var response = context.Response;
+        // The listener hands on a request it has already answered itself (411 for a POST without a length): it must not run.
+        if (response.StatusCode != 200) return;
         try
         {
             var given = Encoding.UTF8.GetBytes(context.Request.Headers["Authorization"] ?? "");

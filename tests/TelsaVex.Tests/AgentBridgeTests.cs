@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -74,6 +75,23 @@ public sealed class AgentBridgeTests : IClassFixture<ApiStandIn>
         Assert.Equal((status, code), (answered, error.GetProperty("error").GetString()));
         // Only the unexpected failure (the blocked account) is logged.
         Assert.Equal(status == 500, File.Exists(ClientLog.Path) && new FileInfo(ClientLog.Path).Length > logged);
+    }
+
+    [Fact]
+    public async Task APostTheListenerAnswered411DoesNotRun()
+    {
+        var (workspace, http) = await BridgeAsync();
+        await using var _ = workspace;
+        // As curl -X POST without a body sends it: no Content-Length.
+        using (var tcp = new TcpClient("127.0.0.1", http.BaseAddress!.Port))
+        {
+            var stream = tcp.GetStream();
+            await stream.WriteAsync(Encoding.ASCII.GetBytes($"POST /v1/accounts/101/launch HTTP/1.1\r\nHost: 127.0.0.1\r\n"
+                + $"Authorization: Bearer {http.DefaultRequestHeaders.Authorization!.Parameter}\r\nConnection: close\r\n\r\n"));
+            Assert.StartsWith("HTTP/1.1 411", await new StreamReader(stream).ReadLineAsync());
+        }
+        // Had the refused launch run, it would hold the account and this one would answer 409.
+        Assert.Equal(200, (await SendAsync(http, "accounts/101/launch", "")).Item1);
     }
 
     [Fact]
