@@ -327,7 +327,7 @@ async Task SiteAsync(HttpContext c)
             return;
         }
         c.Response.Cookies.Append(cookie, RandomNumberGenerator.GetHexString(32, true), new CookieOptions
-            { Domain = (string)store["cookie_domain"]!, Path = "/", Secure = true, HttpOnly = true, SameSite = SameSiteMode.Lax });
+            { Domain = (string)store["cookie_domain"]!, Path = "/", Secure = true, HttpOnly = true, SameSite = SameSiteMode.Lax, MaxAge = TimeSpan.FromDays(7) });
         c.Response.Redirect((string)store["launch_url"]!);
         return;
     }
