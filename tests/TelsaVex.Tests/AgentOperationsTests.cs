@@ -23,6 +23,8 @@ public sealed class AgentOperationsTests(ApiStandIn api) : IClassFixture<ApiStan
     {
         await using var workspace = new Workspace();
         await workspace.ConnectAsync(ApiStandIn.Key);
+        // Signed out, or the second tab's sign-in page would send the person back to the store home.
+        StorageStateJobTests.EmptyProfile(101);
         var session = await workspace.LaunchAsync(101, allowedScriptSha256: [Sha(Script)]);
         var uploads = Json(await session.StateAsync()).GetProperty("uploadDirectory").GetString()!;
         File.WriteAllText(Path.Combine(uploads, "photo.txt"), "商品图");

@@ -54,11 +54,16 @@ public sealed class StorageStateJobTests : IClassFixture<ApiStandIn>
 {
     const string Draft = "localStorage.setItem('draft', '草稿')";
 
-    // Empty: the account's local profile (store 1 for 10x, store 2 for 201) is removed first.
-    static Task<StoreSession> Launch(Workspace workspace, uint account, bool empty, bool login = true)
+    // The account's local profile (store 1 for 10x, store 2 for 201) removed: its sign-in cookie lasts past a close.
+    internal static void EmptyProfile(uint account)
     {
         var profile = Path.Combine(LocalState.Root, "profiles", $"store-{account / 100}-account-{account}-v1");
-        if (empty && Directory.Exists(profile)) Directory.Delete(profile, true);
+        if (Directory.Exists(profile)) Directory.Delete(profile, true);
+    }
+
+    static Task<StoreSession> Launch(Workspace workspace, uint account, bool empty, bool login = true)
+    {
+        if (empty) EmptyProfile(account);
         return workspace.LaunchAsync(account, login, allowedScriptSha256: [Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(Draft)))]);
     }
 
