@@ -291,9 +291,13 @@ public partial class MainWindow : Window
         if (_workspace is null || (sender as Button)?.Tag is not uint id) return;
         var session = _workspace.ForAccount(id);
         if (session is null) return;
-        await session.CloseAsync("user_closed");
-        ApplyAssignments();
-        SetStatus("店铺已关闭，代理和会话已释放。");
+        try
+        {
+            await session.CloseAsync("user_closed");
+            ApplyAssignments();
+            SetStatus("店铺已关闭，代理和会话已释放。");
+        }
+        catch (Exception ex) { SetStatus(ex.Message, true); }
     }
 
     void ApplyAssignments()
