@@ -410,17 +410,22 @@ public sealed partial class StoreSession : IAsyncDisposable
     public Task<IReadOnlyList<SessionEvent>> WaitEventsAsync(long after, CancellationToken token) => Events.WaitSinceAsync(after, token);
 
     private CancellationTokenSource? _screencastCancel;
+    private Task _screencastEnded = Task.CompletedTask;
 
     public async Task ScreencastAsync(HttpListenerContext context, CancellationToken token)
     {
         var handoff = Ownership.Handoff ?? throw new HandoffConflictException("session_human_owned");
         Ownership.EnsureRelay(handoff.Id);
         if (_browser == null) throw new AgentBridgeException(409, "session_not_ready", "会话未就绪。");
-        // Only one screencast runs at a time; a new request cancels the previous one.
+        // Only one screencast runs at a time; a new request cancels the previous one and starts once
+        // it has stopped (Chromium refuses a second screencast of the same page).
         _screencastCancel?.Cancel();
-        _screencastCancel = CancellationTokenSource.CreateLinkedTokenSource(token, _lifetime.Token);
+        var cancel = _screencastCancel = CancellationTokenSource.CreateLinkedTokenSource(token, _lifetime.Token);
+        var ended = new TaskCompletionSource();
+        var previous = Interlocked.Exchange(ref _screencastEnded, ended.Task);
         try
         {
+            await previous;
             WebSocket socket;
             try
             {
@@ -428,7 +433,7 @@ public sealed partial class StoreSession : IAsyncDisposable
             }
             catch (Exception exc) when (exc is PlatformNotSupportedException or NotSupportedException)
             {
-                await ScreencastSseFallbackAsync(context, _screencastCancel.Token);
+                await ScreencastSseFallbackAsync(context, cancel.Token);
                 return;
             }
             using (socket)
@@ -436,14 +441,16 @@ public sealed partial class StoreSession : IAsyncDisposable
                 {
                     // Returning false ends frame delivery.
                     if (socket.State != WebSocketState.Open) return false;
-                    await socket.SendAsync(bytes, WebSocketMessageType.Binary, true, _screencastCancel.Token);
+                    await socket.SendAsync(bytes, WebSocketMessageType.Binary, true, cancel.Token);
                     return socket.State == WebSocketState.Open;
-                }, _screencastCancel.Token);
+                }, cancel.Token);
         }
         finally
         {
-            _screencastCancel.Dispose();
-            _screencastCancel = null;
+            // A newer request may have replaced the source already; only this request's own is cleared.
+            Interlocked.CompareExchange(ref _screencastCancel, null, cancel);
+            cancel.Dispose();
+            ended.TrySetResult();
         }
     }
 

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Sockets;
+using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
@@ -92,6 +93,40 @@ public sealed class AgentBridgeTests : IClassFixture<ApiStandIn>
         }
         // Had the refused launch run, it would hold the account and this one would answer 409.
         Assert.Equal(200, (await SendAsync(http, "accounts/101/launch", "")).Item1);
+    }
+
+    [Fact]
+    public async Task ASecondScreencastTakesOverFromTheFirst()
+    {
+        var (workspace, http) = await BridgeAsync();
+        await using var _ = workspace;
+        var id = (await SendAsync(http, "accounts/101/launch", "{}")).Item2.GetProperty("session_id").GetString();
+        // Reading the page first waits for the store page to load.
+        Assert.Equal(200, (await SendAsync(http, $"sessions/{id}/page")).Item1);
+        var handoff = (await SendAsync(http, $"sessions/{id}/handoff", "{\"reason\":\"captcha\",\"mode\":\"relay\"}")).Item2.GetProperty("id");
+        async Task<ClientWebSocket> CastAsync()
+        {
+            var socket = new ClientWebSocket();
+            socket.Options.SetRequestHeader("Authorization", "Bearer " + http.DefaultRequestHeaders.Authorization!.Parameter);
+            await socket.ConnectAsync(new Uri($"ws://127.0.0.1:{http.BaseAddress!.Port}/v1/sessions/{id}/screencast"), default);
+            return socket;
+        }
+        // A Tab press moves the focus ring, so the page repaints and sends a frame.
+        Task<(int, JsonElement)> TabAsync() => SendAsync(http, $"sessions/{id}/input",
+            $"{{\"handoff_id\":\"{handoff}\",\"events\":[{{\"type\":\"rawKeyDown\",\"key\":\"Tab\",\"code\":\"Tab\",\"windowsVirtualKeyCode\":9}},{{\"type\":\"keyUp\",\"key\":\"Tab\",\"code\":\"Tab\",\"windowsVirtualKeyCode\":9}}]}}");
+        var buffer = new byte[1 << 20];
+        using var first = await CastAsync();
+        await TabAsync();
+        Assert.Equal(WebSocketMessageType.Binary, (await first.ReceiveAsync(buffer, default)).MessageType);
+        using var second = await CastAsync();
+        // The first relay ends once the second begins.
+        await Assert.ThrowsAnyAsync<Exception>(async () => { while (true) await first.ReceiveAsync(buffer, default); });
+        for (var i = 0; i < 3; i++)
+        {
+            await TabAsync();
+            using var wait = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+            Assert.Equal(WebSocketMessageType.Binary, (await second.ReceiveAsync(buffer, wait.Token)).MessageType);
+        }
     }
 
     [Fact]
