@@ -24,8 +24,8 @@ public sealed class CdpClient : ICdpTransport, IAsyncDisposable
     private readonly List<string> _commandLog = [];
     private readonly List<CdpCommandRecord> _commandRecords = [];
 
-    public IReadOnlyList<string> CommandLog => _commandLog;
-    public IReadOnlyList<CdpCommandRecord> CommandRecords => _commandRecords;
+    public IReadOnlyList<string> CommandLog { get { lock (_commandLog) return [.. _commandLog]; } }
+    public IReadOnlyList<CdpCommandRecord> CommandRecords { get { lock (_commandLog) return [.. _commandRecords]; } }
     public event Action<string>? CommandSent;
     public event Action<JsonElement>? EventReceived;
 
@@ -41,8 +41,9 @@ public sealed class CdpClient : ICdpTransport, IAsyncDisposable
     public static async Task<CdpClient> ConnectAsync(Process process, CancellationToken token)
     {
         CdpClient client = new(process);
-        // Only a client whose pipe has answered one command is returned.
-        await client.SendAsync("Browser.getVersion", cancellationToken: token);
+        // Only a client whose pipe has answered one command is returned; any other is disposed.
+        try { await client.SendAsync("Browser.getVersion", cancellationToken: token); }
+        catch { await client.DisposeAsync(); throw; }
         return client;
     }
 
@@ -51,14 +52,14 @@ public sealed class CdpClient : ICdpTransport, IAsyncDisposable
     {
         int id = Interlocked.Increment(ref _nextId);
         TaskCompletionSource<JsonElement> completion = new(TaskCreationOptions.RunContinuationsAsynchronously);
-        // Registered before writing, so a reply arriving before the write returns still finds its
-        // waiter.
-        _pending[id] = completion;
         Dictionary<string, object?> request = new() { ["id"] = id, ["method"] = method, ["params"] = parameters ?? new { } };
         if (sessionId is not null) request["sessionId"] = sessionId;
         byte[] bytes = Encoding.UTF8.GetBytes(JsonSerializer.Serialize(request) + '\0');
         // One writer at a time, so bytes of two messages never interleave on the pipe.
         await _write.WaitAsync(cancellationToken);
+        // Registered before writing, so a reply arriving before the write returns still finds its
+        // waiter, and only once the lock is held, so a wait cancelled for it leaves no waiter behind.
+        _pending[id] = completion;
         try
         {
             await _input.WriteAsync(bytes, cancellationToken);
