@@ -27,7 +27,7 @@ namespace TelsaVex.Core
                     }
                     // The reload must happen before disposal because it goes through this
                     // browser's CDP connection.
-                    await new ChromiumExtension(browser.Cdp, "apnonoboopomlacemjmmjekemidenppm", "worker.js").ReloadForRestartAsync(token);
+                    await new ChromiumExtension(browser.Cdp, ProfilePreparer.ExtensionId, "worker.js").ReloadForRestartAsync(token);
                     await browser.DisposeAsync();
                     // Cleared so the catch block does not dispose an already disposed process.
                     browser = null;

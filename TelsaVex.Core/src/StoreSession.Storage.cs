@@ -30,16 +30,16 @@ public sealed partial class StoreSession
     /// </summary>
     private readonly HashSet<string> _stateDirtyOrigins = new(StringComparer.Ordinal);
 
-    private EzBrowser.Core.ChromiumStorageStateBackend StorageBackend()
-        => new(_browser!.Cdp, new EzBrowser.Core.ChromiumExtension(_browser!.Cdp, "apnonoboopomlacemjmmjekemidenppm", "worker.js"));
+    private ChromiumStorageStateBackend StorageBackend()
+        => new(_browser!.Cdp, new ChromiumExtension(_browser!.Cdp, ProfilePreparer.ExtensionId, "worker.js"));
 
-    private EzBrowser.Core.StorageStateService StorageService()
+    private StorageStateService StorageService()
     {
         EnsureStorageReady();
         var origins = BrowserStatePolicy.Hosts(_launch.BrowserPolicy).Select(host => "https://" + host).ToArray();
         var backend = StorageBackend();
         // EnsureReady is passed on so the service can recheck readiness during its own work.
-        return new EzBrowser.Core.StorageStateService(backend, new EzBrowser.Core.StorageStateOptions
+        return new StorageStateService(backend, new StorageStateOptions
         {
             SessionId = SessionId,
             AllowedOrigins = origins,
@@ -99,7 +99,7 @@ public sealed partial class StoreSession
             // A fixed exception is logged in place of the original, so no message body from the
             // server reaches the log.
             ClientLog.Error("Browser state download failed", new InvalidOperationException("browser_state_operation_failed"));
-            StatusChanged?.Invoke("未能读取云端登录状态，本次使用本机已有的登录状态");
+            StatusChanged?.Invoke(BrowserStatePolicy.DownloadFailedMessage);
             return;
         }
         // The revision is kept even when nothing is restored, so the first save is based on it.
@@ -112,7 +112,7 @@ public sealed partial class StoreSession
         ClientLog.Info("Browser state", $"revision {envelope.Revision}: {decision}");
         if (decision is BrowserStatePolicy.RestoreDecision.NothingSaved or BrowserStatePolicy.RestoreDecision.SignedOut)
         {
-            StatusChanged?.Invoke("云端尚无登录状态，登录后将自动同步给团队");
+            StatusChanged?.Invoke(BrowserStatePolicy.NothingSavedMessage);
             return;
         }
         if (decision is BrowserStatePolicy.RestoreDecision.AlreadyCurrent)
@@ -120,7 +120,7 @@ public sealed partial class StoreSession
             // The cloud copy is this browser's own state: record the baseline
             // for future merging, but don't rewrite it.
             _stateBase = state;
-            StatusChanged?.Invoke("本机已是最新的团队登录状态");
+            StatusChanged?.Invoke(BrowserStatePolicy.AlreadyCurrentMessage);
             return;
         }
         _stateBase = state;
@@ -138,7 +138,7 @@ public sealed partial class StoreSession
         catch (Exception exc) when (exc is not OperationCanceledException)
         {
             ClientLog.Error("Browser state restore failed", new InvalidOperationException("browser_state_operation_failed"));
-            StatusChanged?.Invoke("恢复云端登录状态失败，本次使用本机已有的登录状态");
+            StatusChanged?.Invoke(BrowserStatePolicy.RestoreFailedMessage);
         }
     }
 
@@ -209,7 +209,7 @@ public sealed partial class StoreSession
                 {
                     // The notice is shown once per signed-out stretch and re-armed after the next
                     // signed-in export.
-                    if (!_signedOutNoticeShown) { _signedOutNoticeShown = true; StatusChanged?.Invoke("当前未登录，登录后将自动同步给团队"); }
+                    if (!_signedOutNoticeShown) { _signedOutNoticeShown = true; StatusChanged?.Invoke(BrowserStatePolicy.SignedOutMessage); }
                     return;
                 }
                 _signedOutNoticeShown = false;
@@ -244,7 +244,7 @@ public sealed partial class StoreSession
             if (!_stateSaveFailing)
             {
                 _stateSaveFailing = true;
-                StatusChanged?.Invoke("团队登录状态同步失败，稍后自动重试");
+                StatusChanged?.Invoke(BrowserStatePolicy.SaveFailedMessage);
             }
         }
     }
@@ -328,7 +328,7 @@ public sealed partial class StoreSession
         try
         {
             _launch.PolicyUpdating = true;
-            var extension = new ChromiumExtension(_browser!.Cdp, "apnonoboopomlacemjmmjekemidenppm", "worker.js");
+            var extension = new ChromiumExtension(_browser!.Cdp, ProfilePreparer.ExtensionId, "worker.js");
             try
             {
                 // Begin and Finish bracket the install and reconfiguration inside the extension.

@@ -146,7 +146,7 @@ public sealed partial class StoreSession : IAsyncDisposable
                     throw new InvalidOperationException("店铺首页不符合服务端导航策略。");
                 var extension = BrowserRuntime.ExtensionDirectory;
                 ProfilePreparer.VerifyExtension(extension);
-                ProfilePreparer.Prepare(_profile, _launch, "apnonoboopomlacemjmmjekemidenppm", extension);
+                ProfilePreparer.Prepare(_profile, _launch, ProfilePreparer.ExtensionId, extension);
                 var executable = await BrowserRuntime.ChromiumExecutableAsync(cancel.Token);
                 _browser = await BrowserRuntime.StartVerifiedAsync(executable, _profile, extension, $"socks5://127.0.0.1:{_proxy.LocalPort}",
                     ProfilePreparer.PrimaryLanguage(_launch), _launch.Store.Timezone, darkMode: false, cancel.Token);
