@@ -36,13 +36,13 @@ public static class ProfilePreparer
         var session = new
         {
             launch.Account.Name,
-            Platform = launch.Store.Platform,
+            launch.Store.Platform,
             Store = launch.Store.Name,
             StoreId = launch.Store.ExternalStoreId,
             Proxy = launch.Proxy.Address,
             LocalSocks = "127.0.0.1",
-            LaunchUrl = launch.Store.LaunchUrl,
-            Timezone = launch.Store.Timezone,
+            launch.Store.LaunchUrl,
+            launch.Store.Timezone,
             launch.BrowserPolicy,
         };
         // Stored through WritePrivate, so on non-Windows the session file is owner-only.

@@ -65,8 +65,8 @@ public sealed partial class StoreSession : IAsyncDisposable
         _launch.Proxy.Address,
         _launch.Proxy.Port,
         _launch.Proxy.Uuid,
-        Network = _launch.Proxy.Network,
-        Security = _launch.Proxy.Security
+        _launch.Proxy.Network,
+        _launch.Proxy.Security
     }))).ToLowerInvariant();
 
     /// <summary>
@@ -515,7 +515,7 @@ public sealed partial class StoreSession : IAsyncDisposable
                         && data.TryGetProperty("reason", out var reason) && reason.ValueKind == JsonValueKind.String)
                         _navigationBlocks.Record(reason.GetString());
                     // Events without data are appended with a null payload.
-                    Events.Append(type, data.ValueKind == JsonValueKind.Undefined ? null : (object)data);
+                    Events.Append(type, data.ValueKind == JsonValueKind.Undefined ? null : data);
                 }
             }
         }

@@ -214,7 +214,7 @@ public sealed class Workspace : IAsyncDisposable
             RecordingEventsAsync = async (id, after, ct) => new { events = await Find(id).RecordingEventsAsync(after, ct) },
             EventsAsync = StreamEventsAsync,
             ScreencastAsync = (id, ctx, ct) => Find(id).ScreencastAsync(ctx, ct)
-        }, TelsaVex.Client.Services.ClientLog.Error);
+        }, ClientLog.Error);
         // Token and port are persisted only after Start succeeds. _bridge is assigned last, so a
         // failed start can be retried.
         try { server.Start(); LocalState.SaveBridge(server.Port, token); _bridge = server; }

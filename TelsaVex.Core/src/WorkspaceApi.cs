@@ -17,7 +17,7 @@ public interface IWorkspaceApi : IDisposable
     Task ReportNavigationBlockAsync(string sessionId, NavigationBlockReport report, CancellationToken token = default);
     Task CloseAsync(string sessionId, string reason, CancellationToken token = default);
     Task<BrowserStateEnvelope> GetBrowserStateAsync(string sessionId, CancellationToken token = default);
-    Task<BrowserStateSaveResult> SaveBrowserStateAsync(string sessionId, uint baseRevision, EzBrowser.Core.BrowserStateSnapshot state, CancellationToken token = default);
+    Task<BrowserStateSaveResult> SaveBrowserStateAsync(string sessionId, uint baseRevision, BrowserStateSnapshot state, CancellationToken token = default);
 }
 
 public sealed class WorkspaceApi : IWorkspaceApi

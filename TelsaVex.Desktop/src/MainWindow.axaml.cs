@@ -404,7 +404,7 @@ public partial class MainWindow : Window
         if (BodyGrid is null || SettingsPanel is null || SettingsToggleButton is null) return;
         SettingsPanel.IsVisible = _settingsOpen;
         // The column goes to width 0 so the list takes the freed space.
-        BodyGrid.ColumnDefinitions[0].Width = new Avalonia.Controls.GridLength(_settingsOpen ? 270 : 0);
+        BodyGrid.ColumnDefinitions[0].Width = new GridLength(_settingsOpen ? 270 : 0);
         SettingsToggleButton.Content = _settingsOpen ? "收起设置" : "连接设置";
     }
 
